@@ -1,0 +1,3 @@
+namespace ZenvoTra.Services;
+
+public sealed record PatreonStatus(string Name, bool Eligible);
