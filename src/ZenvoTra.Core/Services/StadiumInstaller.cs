@@ -171,7 +171,7 @@ public sealed class StadiumInstaller
             j.MappingWritten = true;
             SaveJournal(opDir, j);
             var file = LoadMapping(mapping);
-            file.Apply(info, options.StadiumRule, options.ClubRule, options.ExtraClubs, options.RemovedClubs);
+            file.Apply(info, options.Databases, options.ClaimHome, options.Clubs, options.Detach);
             file.Save(mapping);
             j.MappingNewHash = FileUtil.HashOf(mapping);
             SaveJournal(opDir, j);
@@ -286,7 +286,7 @@ public sealed class StadiumInstaller
         EditMapping(game, id, m =>
         {
             var installed = ReadInstalled(game, id) ?? throw new InstallException("This stadium is not installed.");
-            m.Apply(installed.Info, options.StadiumRule, options.ClubRule, options.ExtraClubs, options.RemovedClubs);
+            m.Apply(installed.Info, options.Databases, options.ClaimHome, options.Clubs, options.Detach);
         });
     }
 
@@ -359,7 +359,7 @@ public sealed class StadiumInstaller
     }
 
     /// <summary>Whether all of the stadium's own stadiums and clubs still point to it, and the clubs mapped to it; null if it is not installed.</summary>
-    public static (bool stadiumsMapped, bool clubsMapped, IReadOnlyList<int> clubs)? ReadMapping(string game, string id)
+    public static (bool Databases, bool ClaimHome, IReadOnlyList<int> Clubs)? ReadMapping(string game, string id)
     {
         var installed = ReadInstalled(game, id);
         if (installed is null) return null;
