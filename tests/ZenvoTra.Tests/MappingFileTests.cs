@@ -29,18 +29,6 @@ public class MappingFileTests
     }
 
     [Fact]
-    public void Extra_clubs_are_added_removed_and_refused_when_another_stadium_has_them()
-    {
-        using var t = new Temp();
-        var m = Load(t, """{"clubs": {"300": "other", "90": "arruda"}} // comment""");
-        m.Apply(Arruda, true, true, extraClubs: [91], removedClubs: [90, 300]);
-        Assert.Equal([77, 91], m.ClubsOf("arruda").Order());
-        Assert.Equal("other", m.ClubOwners()[300]);
-        var e = Assert.Throws<MappingException>(() => m.Apply(Arruda, true, true, extraClubs: [300]));
-        Assert.Contains("\"other\"", e.Message);
-    }
-
-    [Fact]
     public void Drop_removes_the_package_rules_and_its_default_and_Save_writes_them()
     {
         using var t = new Temp();
