@@ -47,3 +47,67 @@ public class CoreTests
         Assert.Equal("Signed in as Ana", Loc.T("account.signedInAs", "Ana"));
     }
 }
+
+public class StadiumTests
+{
+    static readonly CatalogEntry Paid = new("arruda", "Arruda", "Santa Cruz", "Recife", "BR", "2.0", "1.2", 5_242_880, "ab",
+        "https://files.example/stadiums/arruda.zip", ["a.png", "b.png"], "", Featured: false, Free: false);
+
+    [Fact]
+    public void A_paid_stadium_is_locked_until_the_person_is_a_supporter_and_says_so()
+    {
+        var stadium = ZenvoTra.Models.Stadium.FromCatalog(Paid);
+        var changed = new List<string?>();
+        stadium.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        Assert.Equal((true, true, "5 MB", "a.png", "Brazil"), (stadium.IsLocked, stadium.NeedsAccess, stadium.Size, stadium.Image, stadium.CountryName));
+
+        stadium.State = "Installed";
+        Assert.False(stadium.NeedsAccess); // kept once installed, though still locked for updates
+        stadium.IsSupporter = true;
+        Assert.False(stadium.IsLocked);
+        Assert.Contains("IsLocked", changed);
+        Assert.Contains("NeedsAccess", changed);
+        Assert.Contains("IsInstalled", changed);
+        Assert.False(ZenvoTra.Models.Stadium.FromCatalog(Paid with { Free = true }).IsLocked);
+    }
+
+    [Fact]
+    public void A_local_package_replaces_the_download_and_its_checksum()
+    {
+        var stadium = ZenvoTra.Models.Stadium.FromCatalog(Paid);
+        stadium.AttachPackage("/packages/arruda.zip", "2.1", "6 MB");
+        Assert.Equal(("/packages/arruda.zip", null, null, "2.1", "6 MB"),
+            (stadium.PackagePath, stadium.PackageUrl, stadium.Sha256, stadium.PackageVersion, stadium.Size));
+    }
+
+    [Fact]
+    public void CountryInfo_gives_an_unknown_code_back_without_a_flag()
+    {
+        Assert.Equal(("Brazil", "🇧🇷"), (ZenvoTra.Models.CountryInfo.Name("BR"), ZenvoTra.Models.CountryInfo.Flag("BR")));
+        Assert.Equal(("XX", null), (ZenvoTra.Models.CountryInfo.Name("XX"), ZenvoTra.Models.CountryInfo.Flag("XX")));
+    }
+}
+
+[Collection("statics")]
+public class SettingsTests
+{
+    [Fact]
+    public void Settings_are_saved_and_read_back_and_a_broken_file_gives_the_defaults()
+    {
+        using var t = new Temp();
+        var before = AppSettings.FilePath;
+        try
+        {
+            AppSettings.FilePath = t.Path("ZenvoTra", "settings.json");
+            Assert.Equal("https://files.example/stadiums/catalog.json", AppSettings.Load().CatalogUrl);
+            new AppSettings { GamePath = "/games/fm", SendUsageEvents = true, ApiBase = "http://127.0.0.1:5080/" }.Save();
+            Assert.Contains("\"gamePath\": \"/games/fm\"", File.ReadAllText(AppSettings.FilePath));
+            var read = AppSettings.Load();
+            Assert.Equal(("/games/fm", true, "http://127.0.0.1:5080/"), (read.GamePath, read.SendUsageEvents, read.ApiBase));
+
+            File.WriteAllText(AppSettings.FilePath, "{ broken");
+            Assert.Equal("", AppSettings.Load().GamePath);
+        }
+        finally { AppSettings.FilePath = before; }
+    }
+}
