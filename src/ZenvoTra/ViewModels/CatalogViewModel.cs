@@ -224,8 +224,8 @@ public sealed class CatalogViewModel : ObservableObject
             AppLog.Write("catalog/entry", new Exception(warning));
         Notice = catalog.Signed
             ? ""
-            : SybeTor.Localizacao.Loc.TN("notice.local", catalog.Entries.Count)
-              + (catalog.Warnings.Count > 0 ? " " + SybeTor.Localizacao.Loc.TN("notice.skipped", catalog.Warnings.Count, catalog.Warnings[0]) : "");
+            : FmKits.Localizacao.Loc.TN("notice.local", catalog.Entries.Count)
+              + (catalog.Warnings.Count > 0 ? " " + FmKits.Localizacao.Loc.TN("notice.skipped", catalog.Warnings.Count, catalog.Warnings[0]) : "");
         Changed(nameof(Spotlight));
         Refresh();
     }
@@ -264,7 +264,7 @@ public sealed class CatalogViewModel : ObservableObject
     public bool AccountSignedIn => account is not null;
     public bool AccountSignedOut => account is null;
     public bool AccountMember => account?.Eligible == true;
-    public string AccountName => account is { Name.Length: > 0 } ? account.Name : SybeTor.Localizacao.Loc.T("account.signedIn");
+    public string AccountName => account is { Name.Length: > 0 } ? account.Name : FmKits.Localizacao.Loc.T("account.signedIn");
 
     // A coloured circle with the first letter where a portrait would go — not all
     // accounts have a photo even with an email to look it up by, and a bare avatar
@@ -274,10 +274,10 @@ public sealed class CatalogViewModel : ObservableObject
         get
         {
             var name = AccountName.Trim();
-            return name.Length == 0 ? "?" : name[..1].ToUpper(SybeTor.Localizacao.Loc.Cultura);
+            return name.Length == 0 ? "?" : name[..1].ToUpper(FmKits.Localizacao.Loc.Cultura);
         }
     }
-    public string AccountStatus => SybeTor.Localizacao.Loc.T(AccountMember ? "account.statusMember" : "account.statusFree");
+    public string AccountStatus => FmKits.Localizacao.Loc.T(AccountMember ? "account.statusMember" : "account.statusFree");
 
     // Only a Patreon patron gets a coloured badge; everyone else's is plain grey.
     public Brush AccountStatusBrush => AccountMember ? Coral : Gray;
@@ -295,7 +295,7 @@ public sealed class CatalogViewModel : ObservableObject
     }
 
     public string AccountLabel => account is null
-        ? SybeTor.Localizacao.Loc.T("account.none")
+        ? FmKits.Localizacao.Loc.T("account.none")
         : $"{AccountName} · {AccountStatus}";
     public bool IsNotSupporter => !IsSupporter;
 
@@ -372,15 +372,15 @@ public sealed class CatalogViewModel : ObservableObject
 
     public string Heading => Section switch
     {
-        "Installed" => SybeTor.Localizacao.Loc.T("nav.installed"),
-        "Updates" => SybeTor.Localizacao.Loc.T("nav.updates"),
-        "Favorites" => SybeTor.Localizacao.Loc.T("nav.favorites"),
-        _ => Searching ? SybeTor.Localizacao.Loc.T("head.results")
-             : Country == AllCountries ? SybeTor.Localizacao.Loc.T("nav.discover")
+        "Installed" => FmKits.Localizacao.Loc.T("nav.installed"),
+        "Updates" => FmKits.Localizacao.Loc.T("nav.updates"),
+        "Favorites" => FmKits.Localizacao.Loc.T("nav.favorites"),
+        _ => Searching ? FmKits.Localizacao.Loc.T("head.results")
+             : Country == AllCountries ? FmKits.Localizacao.Loc.T("nav.discover")
              : CountryInfo.Name(Country),
     };
 
-    public string Subtitle => SybeTor.Localizacao.Loc.T(Section switch
+    public string Subtitle => FmKits.Localizacao.Loc.T(Section switch
     {
         "Installed" => "sub.installed",
         "Updates" => "sub.updates",
@@ -410,7 +410,7 @@ public sealed class CatalogViewModel : ObservableObject
 
     public int FreeCount => Stadiums.Count(s => s.IsFree);
 
-    public string ResultLabel => SybeTor.Localizacao.Loc.TN("count.stadiums", visibleCount);
+    public string ResultLabel => FmKits.Localizacao.Loc.TN("count.stadiums", visibleCount);
 
     public bool IsEmpty => visibleCount == 0 && !ShowSpotlight;
 
@@ -424,25 +424,25 @@ public sealed class CatalogViewModel : ObservableObject
     private bool NoCatalog => !UsesCatalog && Stadiums.Count == 0;
     public bool HasCatalog => !NoCatalog;
 
-    public string EmptyTitle => NoCatalog ? SybeTor.Localizacao.Loc.T(IsLoading ? "empty.loading" : "empty.failed")
-        : Searching ? SybeTor.Localizacao.Loc.T("empty.search", Query.Trim())
+    public string EmptyTitle => NoCatalog ? FmKits.Localizacao.Loc.T(IsLoading ? "empty.loading" : "empty.failed")
+        : Searching ? FmKits.Localizacao.Loc.T("empty.search", Query.Trim())
         : Section switch
         {
-            "Installed" => SybeTor.Localizacao.Loc.T("empty.installed"),
-            "Updates" => SybeTor.Localizacao.Loc.T("empty.updates"),
-            "Favorites" => SybeTor.Localizacao.Loc.T("empty.favorites"),
-            _ => SybeTor.Localizacao.Loc.T("empty.none"),
+            "Installed" => FmKits.Localizacao.Loc.T("empty.installed"),
+            "Updates" => FmKits.Localizacao.Loc.T("empty.updates"),
+            "Favorites" => FmKits.Localizacao.Loc.T("empty.favorites"),
+            _ => FmKits.Localizacao.Loc.T("empty.none"),
         };
 
     public string EmptyHint => NoCatalog
-        ? IsLoading ? "" : LoadError.Length > 0 ? LoadError : SybeTor.Localizacao.Loc.T("empty.failedHint")
-        : Searching ? SybeTor.Localizacao.Loc.T("empty.searchHint")
+        ? IsLoading ? "" : LoadError.Length > 0 ? LoadError : FmKits.Localizacao.Loc.T("empty.failedHint")
+        : Searching ? FmKits.Localizacao.Loc.T("empty.searchHint")
         : Section switch
         {
-            "Installed" => SybeTor.Localizacao.Loc.T("empty.installedHint"),
-            "Updates" => SybeTor.Localizacao.Loc.T("empty.updatesHint"),
-            "Favorites" => SybeTor.Localizacao.Loc.T("empty.favoritesHint"),
-            _ => SybeTor.Localizacao.Loc.T("empty.noneHint"),
+            "Installed" => FmKits.Localizacao.Loc.T("empty.installedHint"),
+            "Updates" => FmKits.Localizacao.Loc.T("empty.updatesHint"),
+            "Favorites" => FmKits.Localizacao.Loc.T("empty.favoritesHint"),
+            _ => FmKits.Localizacao.Loc.T("empty.noneHint"),
         };
 
     public string EmptyActionKind => NoCatalog ? (IsLoading ? "" : "Retry")
@@ -452,9 +452,9 @@ public sealed class CatalogViewModel : ObservableObject
 
     public string EmptyAction => EmptyActionKind switch
     {
-        "Retry" => SybeTor.Localizacao.Loc.T("empty.tryAgain"),
-        "Clear" => SybeTor.Localizacao.Loc.T("empty.clear"),
-        "Browse" => SybeTor.Localizacao.Loc.T("empty.browse"),
+        "Retry" => FmKits.Localizacao.Loc.T("empty.tryAgain"),
+        "Clear" => FmKits.Localizacao.Loc.T("empty.clear"),
+        "Browse" => FmKits.Localizacao.Loc.T("empty.browse"),
         _ => "",
     };
     public bool HasEmptyAction => EmptyActionKind.Length > 0;
@@ -622,7 +622,7 @@ public sealed class CountryOption(CatalogViewModel catalog, string name, string?
 
     public bool IsAll { get; } = isAll;
     public string Name { get; } = name;
-    public string DisplayName => IsAll ? SybeTor.Localizacao.Loc.T("filter.all") : CountryInfo.Name(Name);
+    public string DisplayName => IsAll ? FmKits.Localizacao.Loc.T("filter.all") : CountryInfo.Name(Name);
     public string? Flag { get; } = flag;
 
     /// <summary>False for "All countries", which simply has no country flag of its own.</summary>
