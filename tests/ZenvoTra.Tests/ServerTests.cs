@@ -80,16 +80,21 @@ public class ServerTests : IAsyncLifetime
     {
         var free = (await Catalog()).Entries.Single(e => e.Free);
         string url, first;
+        var reports = new List<(long, long)>();
+        Task<string> Get() => RemoteCatalog.DownloadPackageAsync(url, free.Id, free.Sha256, free.Size, RemoteCatalog.CacheDir,
+            new Sync(reports.Add), default);
         await using (var own = await StadiumServer.StartAsync(Data, 0, t.Path("own.log")))
-            first = await Download(free, url = own.BaseUrl + "packages/ressacada-1.0.0.zip");
+        {
+            url = own.BaseUrl + "packages/ressacada-1.0.0.zip";
+            first = await Get();
+        }
         Assert.Equal(free.Sha256, FileUtil.HashOf(first));
         Assert.Equal(free.Size, RemoteCatalog.CacheBytes());
+        Assert.Equal([(0, free.Size), (free.Size, free.Size)], reports); // a download starts below its total
 
         // That server is gone: only the cache can answer now.
-        var reports = new List<(long, long)>();
-        var again = await RemoteCatalog.DownloadPackageAsync(url, free.Id, free.Sha256, free.Size, RemoteCatalog.CacheDir,
-            new Sync(reports.Add), default);
-        Assert.Equal(first, again);
+        reports.Clear();
+        Assert.Equal(first, await Get());
         Assert.Equal([(free.Size, free.Size)], reports);
 
         RemoteCatalog.ClearCache();

@@ -131,6 +131,7 @@ public static class RemoteCatalog
             {
                 var buffer = new byte[81920];
                 long done = 0;
+                progress?.Report((0, bytes));
                 int n;
                 while ((n = await source.ReadAsync(buffer, ct)) > 0)
                 {
