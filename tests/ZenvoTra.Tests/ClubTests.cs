@@ -56,7 +56,8 @@ public class ClubTests
         var taken = Assert.Throws<MappingException>(() => installer.UpdateMapping(game, "heriberto", new InstallOptions(true, true, Clubs: [1234])));
         Assert.Contains("ressacada", taken.Message);
 
-        installer.UpdateMapping(game, "heriberto", new InstallOptions(true, true, Clubs: [1300], Detach: [55]));
+        // Detaching drops only this stadium's rules: 1234 stays with ressacada.
+        installer.UpdateMapping(game, "heriberto", new InstallOptions(true, true, Clubs: [1300], Detach: [55, 1234]));
         var overview = StadiumInstaller.ReadOverview(game);
         Assert.Equal([1300, 1400], overview.Stadiums.Single(s => s.Stadium.Id == "heriberto").Clubs.Order());
         Assert.Equal([1234], overview.Stadiums.Single(s => s.Stadium.Id == "ressacada").Clubs);
