@@ -14,12 +14,22 @@ public static class ClubDirectory
 
     private static string PathIn(string game) => Path.Combine(game, "BepInEx", "config", "FMZenvoTra", "clubs.json");
 
+    private sealed record Loaded(string Path, DateTime Written, List<ClubInfo>? Clubs);
+
+    /// <summary>The last list read, kept until the file changes: the screens look up one club at a time.</summary>
+    private static Loaded? last;
+
     private static List<ClubInfo>? Read(string game)
     {
+        var path = PathIn(game);
         try
         {
-            var entries = JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(PathIn(game)), new JsonSerializerOptions(JsonSerializerDefaults.Web));
-            return entries?.Select(e => new ClubInfo(e.Id, e.Name ?? "", e.Nation ?? "", e.Division ?? "")).ToList();
+            var written = File.GetLastWriteTimeUtc(path);
+            if (last is { } l && l.Path == path && l.Written == written) return l.Clubs;
+            var entries = JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web));
+            var clubs = entries?.Select(e => new ClubInfo(e.Id, e.Name ?? "", e.Nation ?? "", e.Division ?? "")).ToList();
+            last = new Loaded(path, written, clubs);
+            return clubs;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or ArgumentException) { return null; }
     }
