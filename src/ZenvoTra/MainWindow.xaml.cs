@@ -41,7 +41,6 @@ public partial class MainWindow : Window
         try
         {
             loaded = await RemoteCatalog.LoadAsync(Settings.CatalogUrl);
-            catalog.ApplyCatalog(loaded, Settings.GamePath);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -54,6 +53,13 @@ public partial class MainWindow : Window
         {
             catalog.IsLoading = false;
         }
+        ReadStates();
+    }
+
+    /// <summary>The catalog's entries with their install states from the game folder, and the local packages attached.</summary>
+    private void ReadStates()
+    {
+        if (loaded is not null) catalog.ApplyCatalog(loaded, Settings.GamePath);
         catalog.ApplyLocal(Settings.GamePath, LocalPackages.Scan(Settings.PackagesFolder));
     }
 
@@ -125,11 +131,7 @@ public partial class MainWindow : Window
             MessageBox.Show(this, ex.Message, "ZenvoTra", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
-        if (!App.Preview)
-        {
-            if (loaded is not null) catalog.ApplyCatalog(loaded, Settings.GamePath);
-            catalog.ApplyLocal(Settings.GamePath, LocalPackages.Scan(Settings.PackagesFolder));
-        }
+        if (!App.Preview) ReadStates();
         if (Mapping.IsVisible) await Mapping.ShowAsync(Settings.GamePath, () => catalog.Stadiums.ToList());
     }
 }
