@@ -462,7 +462,7 @@ public sealed class CatalogViewModel : ObservableObject
     private bool Filter(object item)
     {
         var stadium = (Stadium)item;
-        return Matches(stadium) && (Country == AllCountries || stadium.Country == Country);
+        return stadium != hidden && Matches(stadium) && (Country == AllCountries || stadium.Country == Country);
     }
 
     private bool Matches(Stadium s)
