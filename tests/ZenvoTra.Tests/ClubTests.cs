@@ -26,6 +26,7 @@ public class ClubTests
         Assert.Equal(["Avaí", "Avenida"], ClubDirectory.Search(game, "AVA", 10).Concat(ClubDirectory.Search(game, "aven", 10)).Select(c => c.Name));
         Assert.Equal("Criciúma", Assert.Single(ClubDirectory.Search(game, "criciuma", 10)).Name);
         Assert.Single(ClubDirectory.Search(game, "av", 1));
+        Assert.Equal("Avaí", Assert.Single(ClubDirectory.Search(game, "1234", 10)).Name);
         Assert.Empty(ClubDirectory.Search(game, "  ", 10));
         Assert.Equal("Brazil · Série B", ClubDirectory.Find(game, 1234)!.Detail);
         Assert.Null(ClubDirectory.Find(game, 9));

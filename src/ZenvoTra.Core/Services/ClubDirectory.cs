@@ -38,14 +38,15 @@ public static class ClubDirectory
 
     public static ClubInfo? Find(string game, int id) => Read(game)?.FirstOrDefault(c => c.Id == id);
 
-    /// <summary>Clubs whose name holds the text, ignoring case and accents, by name; no text finds nothing.</summary>
+    /// <summary>Clubs whose name holds the text, ignoring case and accents, or whose id is the text, by name; no text finds nothing.</summary>
     public static IReadOnlyList<ClubInfo> Search(string game, string text, int max)
     {
         text = text.Trim();
         if (text.Length == 0) return [];
         var compare = CultureInfo.InvariantCulture.CompareInfo;
         return (Read(game) ?? [])
-            .Where(c => compare.IndexOf(c.Name, text, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) >= 0)
+            .Where(c => compare.IndexOf(c.Name, text, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) >= 0
+                || c.Id.ToString(CultureInfo.InvariantCulture) == text)
             .OrderBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase)
             .Take(max).ToList();
     }
