@@ -7,6 +7,4 @@ var data = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "d
 var events = args.Length > 2 ? args[2] : Path.Combine(Environment.CurrentDirectory, "stadium-events.log");
 await using var server = await StadiumServer.StartAsync(data, port, events);
 Console.WriteLine($"Stand-in server at {server.BaseUrl} (catalogUrl {server.BaseUrl}catalog.json, apiBase {server.BaseUrl}); events in {events}. Ctrl+C stops it.");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-await stop.Task;
+await server.WaitForShutdownAsync();

@@ -1,6 +1,8 @@
 // Stand-in for the two servers ZenvoTra talks to, which cannot be had here:
 // - the catalog/file server: serves a data folder's files (catalog.json, packages, photos);
 // - the API worker: Patreon sign-in (start, poll, me, logout), paid downloads, usage events.
+//   The files under PatreonAccount.OfficialFiles are kept in the data folder's official/, which
+//   only the worker's /stadium-download hands out.
 // Nobody is a Patreon member here: only a test's own call to MakeMember makes one.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -42,7 +44,8 @@ public sealed class StadiumServer : IAsyncDisposable
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         app = builder.Build();
-        app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(data), ServeUnknownFileTypes = true });
+        app.UseWhen(c => !c.Request.Path.StartsWithSegments("/official"), a =>
+            a.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(data), ServeUnknownFileTypes = true }));
         app.MapGet("/stadium-auth/start", (string login) =>
         {
             consented[login] = true;
@@ -76,6 +79,9 @@ public sealed class StadiumServer : IAsyncDisposable
         server.BaseUrl = address.TrimEnd('/') + "/";
         return server;
     }
+
+    /// <summary>Ends when the server is told to stop: Ctrl+C or SIGTERM.</summary>
+    public Task WaitForShutdownAsync() => app.WaitForShutdownAsync();
 
     private static string B64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
@@ -115,7 +121,7 @@ public sealed class StadiumServer : IAsyncDisposable
             if (!members.ContainsKey(session)) return Results.StatusCode(403);
         }
         var file = entry.GetProperty("file").GetString()!;
-        if (file.StartsWith(PatreonAccount.OfficialFiles)) file = file[PatreonAccount.OfficialFiles.Length..];
+        if (file.StartsWith(PatreonAccount.OfficialFiles)) file = "official/" + file[PatreonAccount.OfficialFiles.Length..];
         var path = Path.GetFullPath(Path.Combine(data, file));
         return File.Exists(path) ? Results.File(path, "application/zip") : Results.NotFound();
     }
