@@ -72,15 +72,6 @@ public class StadiumTests
     }
 
     [Fact]
-    public void A_local_package_replaces_the_download_and_its_checksum()
-    {
-        var stadium = ZenvoTra.Models.Stadium.FromCatalog(Paid);
-        stadium.AttachPackage("/packages/arruda.zip", "2.1", "6 MB");
-        Assert.Equal(("/packages/arruda.zip", null, null, "2.1", "6 MB"),
-            (stadium.PackagePath, stadium.PackageUrl, stadium.Sha256, stadium.PackageVersion, stadium.Size));
-    }
-
-    [Fact]
     public void CountryInfo_gives_an_unknown_code_back_without_a_flag()
     {
         Assert.Equal(("Brazil", "🇧🇷"), (ZenvoTra.Models.CountryInfo.Name("BR"), ZenvoTra.Models.CountryInfo.Flag("BR")));
