@@ -65,11 +65,12 @@ public partial class MappingView : UserControl
         {
             try
             {
-                overview = StadiumInstaller.ReadOverview(game);
+                var read = StadiumInstaller.ReadOverview(game);
                 // Nomes reais dos clubes pros IDs atribuidos que vierem;
                 // o que nao achar vira "Clube <id>" pra nunca sumir a linha.
-                names = overview.Stadiums.SelectMany(s => s.Clubs).Distinct()
+                names = read.Stadiums.SelectMany(s => s.Clubs).Distinct()
                     .ToDictionary(id => id, id => ClubDirectory.Find(game, id) ?? new ClubInfo(id, Loc.T("detail.clubById", id), "", ""));
+                overview = read;
             }
             catch (MappingException e) { error = e.Message; }
             catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
