@@ -442,7 +442,7 @@ public partial class DetailWindow
 			MappingNote.Text = Loc.T("detail.ioError", ex.Message);
 			SaveMappingButton.IsEnabled = true;
 		}
-		finally { busy = false; }
+		finally { busy = false; if (closeWhenDone) Close(); }
 	}
 
 	void Close_Click(object sender, RoutedEventArgs e) => Close();
