@@ -166,6 +166,7 @@ public partial class DetailWindow
 		if (error is not null) { OperationNote.Text = Loc.T("detail.inSettings", error); return; }
 		var options = MappingOptions();
 		busy = true;
+		SaveMappingButton.IsEnabled = false;
 		InstallButton.IsEnabled = false;
 		RemoveButton.IsEnabled = false;
 		OperationProgress.Value = 0;
