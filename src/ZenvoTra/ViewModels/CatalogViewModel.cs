@@ -335,8 +335,7 @@ public sealed class CatalogViewModel : ObservableObject
     /// longer names are not something this app should keep pushing.
     /// </summary>
     public Stadium? Spotlight => Stadiums.FirstOrDefault(s => s.IsFeatured)
-        ?? (UsesCatalog ? null : Stadiums.FirstOrDefault(s => s.Id == "heriberto_hulse"))
-        ?? Stadiums.FirstOrDefault();
+        ?? (UsesCatalog ? null : Stadiums.FirstOrDefault(s => s.Id == "heriberto_hulse") ?? Stadiums.FirstOrDefault());
 
     /// <summary>
     /// The featured block only makes sense in the plain "everything, by
