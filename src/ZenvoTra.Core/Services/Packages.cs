@@ -106,7 +106,12 @@ public sealed class PluginPackage : IDisposable
     {
         zip = PackageFile.OpenZip(path, null);
         Version = version;
-        Files = PackageFile.FilesOf(zip);
+        try { Files = PackageFile.FilesOf(zip); }
+        catch (InvalidDataException e)
+        {
+            zip.Dispose();
+            throw new PackageException($"The package could not be opened: {e.Message}");
+        }
     }
 
     public string Version { get; }
