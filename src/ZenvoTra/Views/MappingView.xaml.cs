@@ -11,7 +11,7 @@ using ZenvoTra.Services;
 namespace ZenvoTra.Views;
 
 /// <summary>
-/// Painel "Mapear": le (so le) binds/<...>/stadium.lua do jogo e mostra onde cada estadio
+/// Painel "Mapear": le (so le) BepInEx/config/FMZenvoTra/mapping.json do jogo e mostra onde cada estadio
 /// esta atribuido + o estadio padrao. Alterar o padrao ja sobe pro jogo na hora.
 /// A logica de reescrita mora no StadiumInstaller.
 /// </summary>
