@@ -44,8 +44,7 @@ public partial class DetailWindow
 		stadium = item;
 		this.gamePath = gamePath;
 		DataContext = item;
-		var area = SystemParameters.WorkArea;
-		MaxHeight = area.Height - 24; // never let a tall panel push the actions off-screen
+		MaxHeight = SystemParameters.WorkArea.Height - 24; // never let a tall panel push the actions off-screen
 		allowed = !item.IsLocked;
 		InstallButton.IsEnabled = allowed;
 		CountryLabel.Text = item.CountryName.ToUpper(Loc.Cultura);
